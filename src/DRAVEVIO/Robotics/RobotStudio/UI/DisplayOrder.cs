@@ -4,10 +4,16 @@ namespace DRAVEVIO.Robotics.RobotStudio.UI {
     /// </summary>
     public enum DisplayOrder {
         /// <summary>
-        /// Default and AsIs are separate values; this file gives no ordering rule for either.
+        /// Natural order of the model's SortProperty, in its SortDirection.
         /// </summary>
         Default,
+        /// <summary>
+        /// The order the nodes were added in.
+        /// </summary>
         AsIs,
+        /// <summary>
+        /// Natural order of the text, ascending.
+        /// </summary>
         Alphabetical
     }
 }

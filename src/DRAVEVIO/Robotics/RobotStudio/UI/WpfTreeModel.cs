@@ -167,16 +167,17 @@ namespace DRAVEVIO.Robotics.RobotStudio.UI
                     continue;
                 }
                 List<IEnumerable<WpfTreeNode>> groups = new List<IEnumerable<WpfTreeNode>>();
+                // Ordered false before true, so nodes with children come before the leaves.
                 if (parentNode.Children.DisplayLeafsLast)
-                    groups.AddRange(node.GroupBy(n => n.Children.Count == 0));
+                    groups.AddRange(node.GroupBy(n => n.Children.Count == 0).OrderBy(g => g.Key));
                 else
                     groups.Add(node);
                 foreach (var group in groups)
                 {
-                    if (parentNode.Children.DisplayOrder == DisplayOrder.Natural)
+                    if (parentNode.Children.DisplayOrder == DisplayOrder.Default)
                     {
                         var orderedNodes = group.OrderBy(GetSortString, UIServices.NaturalOrderSorter);
-                        // Only Natural order follows the sort property and direction. Alphabetical
+                        // Only Default order follows the sort property and direction. Alphabetical
                         // always sorts by Text ascending.
                         if (_sortDirection == ListSortDirection.Ascending)
                             list.AddRange(orderedNodes);
@@ -222,11 +223,19 @@ namespace DRAVEVIO.Robotics.RobotStudio.UI
 
         protected internal override string GetNodeToolTip(object obj)
         {
-            var node = (WpfTreeNode)obj;
+            var node = obj as WpfTreeNode;
+            // Header rows have no tooltip.
+            if (node == null)
+                return null;
             var toolTip = node.ToolTip;
             if (!string.IsNullOrEmpty(toolTip))
                 return toolTip;
             return node.Text;
+        }
+
+        protected override Brush GetNodeTextBrush(object obj)
+        {
+            return ((WpfTreeNode)obj).Foreground ?? base.GetNodeTextBrush(obj);
         }
 
         protected override ImageSource GetNodeImage(object obj)

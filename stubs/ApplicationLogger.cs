@@ -1,0 +1,19 @@
+// Stand-in for the host application's logger: it writes exceptions to the trace.
+using System;
+using System.Diagnostics;
+
+namespace DRAVEVIO.Robotics.RobotStudio.Diagnostics
+{
+    public static class ApplicationLogger
+    {
+        public static void LogException(Exception exception)
+        {
+            LogException(exception, true);
+        }
+
+        public static void LogException(Exception exception, bool show)
+        {
+            Trace.WriteLine(exception);
+        }
+    }
+}
