@@ -6,12 +6,7 @@ namespace DRAVEVIO.Robotics.RobotStudio.Diagnostics
 {
     public static class ApplicationLogger
     {
-        public static void LogException(Exception exception)
-        {
-            LogException(exception, true);
-        }
-
-        public static void LogException(Exception exception, bool show)
+        public static void LogException(Exception exception, bool show = true)
         {
             Trace.WriteLine(exception);
         }
