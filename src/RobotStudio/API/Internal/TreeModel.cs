@@ -690,7 +690,7 @@ public class TreeNodeEx : INotifyPropertyChanged
 
     public bool ForceExpand
     {
-        get { return _parent is TreeRoot && Model.ExpandRootNodes; }
+        get { return _parent is TreeRoot && Model.ExpandRootNodes && !IsHeader; }
     }
 
     public Visibility ShowExpander

@@ -109,8 +109,8 @@ namespace DRAVEVIO.Robotics.RobotStudio.UI
 
         protected internal virtual object GetSelectionTypeForObject(object obj)
         {
-            // default: one selection type per object class
-            return obj.GetType().Name;
+            // default: one selection type per object class; no object has none
+            return obj?.GetType().Name;
         }
 
         protected override DropTargetFeedback GetDropTargetFeedback(object target, object[] draggedObjects, bool copy)

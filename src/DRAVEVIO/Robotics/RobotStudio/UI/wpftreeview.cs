@@ -44,6 +44,7 @@ namespace DRAVEVIO.Robotics.RobotStudio.UI
       this._idleTimer.Tick += new EventHandler(this._idleTimer_Tick);
       this._idleTimer.Start();
       this.Unloaded += new RoutedEventHandler(this.TreeViewEx_Unloaded);
+      this.Loaded += new RoutedEventHandler(this.TreeViewEx_Loaded);
       GridViewColumn GridViewColumn = new GridViewColumn();
       GridViewColumn.CellTemplate = (DataTemplate) this.FindResource((object) "GridModeTreeNodeTemplate");
       this._gridColumns.Add(GridViewColumn);
@@ -51,13 +52,21 @@ namespace DRAVEVIO.Robotics.RobotStudio.UI
       this.TrackSelection = true;
     }
     /// <summary>
-    /// Stops the idle timer when the control is unloaded. Nothing shown restarts it if the control
-    /// is loaded again.
+    /// Stops the idle timer when the control is unloaded. TreeViewEx_Loaded restarts it if the
+    /// control is loaded again.
     /// </summary>
     private void TreeViewEx_Unloaded(object sender, RoutedEventArgs e)
     {
       this._idleTimer.Tick -= new EventHandler(this._idleTimer_Tick);
       this._idleTimer.Stop();
+    }
+    private void TreeViewEx_Loaded(object sender, RoutedEventArgs e)
+    {
+      // The constructor started the timer for the first load; only a stopped one is started again.
+      if (this._idleTimer.IsEnabled)
+        return;
+      this._idleTimer.Tick += new EventHandler(this._idleTimer_Tick);
+      this._idleTimer.Start();
     }
     public TreeModel TreeModel
     {
