@@ -380,8 +380,9 @@ namespace RobotStudio.API.Internal
             var childNode = CreateNode(parentNode, obj);
             InsertNodeAt(index, childNode);
         }
-        foreach (var obj in childArray)
-            _objToNode[obj].ForEach((childNode) => { if (childNode.IsExpanded) AddChildren(childNode); });
+        // Only this parent's new rows are filled; the object's rows elsewhere keep their children.
+        foreach (var obj in childArray.Distinct())
+            _objToNode[obj].ForEach((childNode) => { if (childNode.Parent == parentNode && childNode.IsExpanded) AddChildren(childNode); });
         parentNode.HasChildren = childArray.Any();
     }
 

@@ -25,8 +25,8 @@ namespace DRAVEVIO.Robotics.RobotStudio.UI {
         #region ICollection implementation
         public void Add(WpfTreeNode item) {
             // Duplicates are not rejected; adding the same node twice lists it twice.
-            _list.Add(item);
             item.Parent = _parent;
+            _list.Add(item);
 
             // update parent check state if item is a child node. 
             if (_parent is WpfCheckedTreeNode && item is WpfCheckedTreeNode && ((WpfCheckedTreeNode)item).NotifyParent)
@@ -41,8 +41,8 @@ namespace DRAVEVIO.Robotics.RobotStudio.UI {
         public void AddRange(IEnumerable<WpfTreeNode> items) {
             bool notify = false;
             foreach (WpfTreeNode a in items) {
-                _list.Add(a);
                 a.Parent = _parent;
+                _list.Add(a);
 
                 if (a is WpfCheckedTreeNode && ((WpfCheckedTreeNode)a).NotifyParent)
                     notify = true;
@@ -53,8 +53,8 @@ namespace DRAVEVIO.Robotics.RobotStudio.UI {
             _parent.InvalidateChildren();
         }
         public void Insert(int index, WpfTreeNode item) {
-            _list.Insert(index, item);
             item.Parent = _parent;
+            _list.Insert(index, item);
 
             // update parent check state if item is a child node. 
             if (_parent is WpfCheckedTreeNode && item is WpfCheckedTreeNode && ((WpfCheckedTreeNode)item).NotifyParent)

@@ -430,7 +430,7 @@ namespace DRAVEVIO.Robotics.RobotStudio.UI
       DragDrop.AddPreviewGiveFeedbackHandler((DependencyObject) this, new GiveFeedbackEventHandler(this.OnDragDropPreviewGiveFeed));
       try
       {
-        DragDrop.DoDragDrop((DependencyObject) this, (object) objArray, DragDropEffects.Move);
+        DragDrop.DoDragDrop((DependencyObject) this, (object) objArray, DragDropEffects.Move | DragDropEffects.Copy);
       }
       finally
       {
