@@ -43,24 +43,24 @@ namespace DRAVEVIO.Robotics.RobotStudio.UI
       this._idleTimer.Interval = TimeSpan.FromMilliseconds(250.0);
       this._idleTimer.Tick += new EventHandler(this._idleTimer_Tick);
       this._idleTimer.Start();
-      this.Unloaded += new RoutedEventHandler(this.TreeViewEx_Unloaded);
-      this.Loaded += new RoutedEventHandler(this.TreeViewEx_Loaded);
-      GridViewColumn GridViewColumn = new GridViewColumn();
-      GridViewColumn.CellTemplate = (DataTemplate) this.FindResource((object) "GridModeTreeNodeTemplate");
-      this._gridColumns.Add(GridViewColumn);
+      this.Unloaded += new RoutedEventHandler(this.WpfTreeView_Unloaded);
+      this.Loaded += new RoutedEventHandler(this.WpfTreeView_Loaded);
+      GridViewColumn treeColumn = new GridViewColumn();
+      treeColumn.CellTemplate = (DataTemplate) this.FindResource((object) "GridModeTreeNodeTemplate");
+      this._gridColumns.Add(treeColumn);
       this._treeView.AddHandler(ScrollViewer.ScrollChangedEvent, (Delegate) new RoutedEventHandler(this._treeView_ScrollChanged));
       this.TrackSelection = true;
     }
     /// <summary>
-    /// Stops the idle timer when the control is unloaded. TreeViewEx_Loaded restarts it if the
+    /// Stops the idle timer when the control is unloaded. WpfTreeView_Loaded restarts it if the
     /// control is loaded again.
     /// </summary>
-    private void TreeViewEx_Unloaded(object sender, RoutedEventArgs e)
+    private void WpfTreeView_Unloaded(object sender, RoutedEventArgs e)
     {
       this._idleTimer.Tick -= new EventHandler(this._idleTimer_Tick);
       this._idleTimer.Stop();
     }
-    private void TreeViewEx_Loaded(object sender, RoutedEventArgs e)
+    private void WpfTreeView_Loaded(object sender, RoutedEventArgs e)
     {
       // The constructor started the timer for the first load; only a stopped one is started again.
       if (this._idleTimer.IsEnabled)
@@ -154,13 +154,13 @@ namespace DRAVEVIO.Robotics.RobotStudio.UI
     }
     public object GetObjectFromElement(object elem)
     {
-      FrameworkElement FrameworkElement = elem as FrameworkElement;
-      if (FrameworkElement == null)
+      FrameworkElement element = elem as FrameworkElement;
+      if (element == null)
         return (object) null;
-      TreeNodeEx TreeNodeEx = FrameworkElement.DataContext as TreeNodeEx;
-      if (TreeNodeEx == null)
+      TreeNodeEx node = element.DataContext as TreeNodeEx;
+      if (node == null)
         return (object) null;
-      return TreeNodeEx.Object;
+      return node.Object;
     }
     public bool DelaySelection { get; set; }
     public bool TrackSelection { get; set; }
@@ -173,9 +173,9 @@ namespace DRAVEVIO.Robotics.RobotStudio.UI
     public void RenameSelectedNode()
     {
       // Renames the first node of the first selected object. This throws if no model is set.
-      TreeNodeEx TreeNodeEx = Enumerable.FirstOrDefault<TreeNodeEx>(this._treeModel.NodesFromObject(Enumerable.FirstOrDefault<object>(this._treeModel.GetSelectedObjects())));
-      if (TreeNodeEx != null)
-        TreeNodeEx.IsEditing = true;
+      TreeNodeEx node = Enumerable.FirstOrDefault<TreeNodeEx>(this._treeModel.NodesFromObject(Enumerable.FirstOrDefault<object>(this._treeModel.GetSelectedObjects())));
+      if (node != null)
+        node.IsEditing = true;
     }
     private void _idleTimer_Tick(object sender, EventArgs e)
     {
@@ -184,9 +184,9 @@ namespace DRAVEVIO.Robotics.RobotStudio.UI
       // nothing. The request is cleared in either case, so it is never retried later.
       if (this.TrackSelection && this._treeModel != null && (this._treeModel.ScrollIntoView != null && this.ActualWidth > 0.0) && this.ActualHeight > 0.0)
       {
-        TreeNodeEx TreeNodeEx = Enumerable.FirstOrDefault<TreeNodeEx>(this._treeModel.NodesFromObject(this._treeModel.ScrollIntoView));
-        if (TreeNodeEx != null)
-          this._treeView.ScrollIntoView((object) TreeNodeEx);
+        TreeNodeEx node = Enumerable.FirstOrDefault<TreeNodeEx>(this._treeModel.NodesFromObject(this._treeModel.ScrollIntoView));
+        if (node != null)
+          this._treeView.ScrollIntoView((object) node);
       }
       if (this._treeModel == null)
         return;
@@ -197,8 +197,8 @@ namespace DRAVEVIO.Robotics.RobotStudio.UI
       // Keys typed into the rename box must not be handled as tree navigation.
       if (Keyboard.FocusedElement is TextBox)
         return;
-      ListBoxItem ListBoxItem = Keyboard.FocusedElement as ListBoxItem;
-      TreeNodeEx node = ListBoxItem != null ? ListBoxItem.DataContext as TreeNodeEx : (TreeNodeEx) null;
+      ListBoxItem item = Keyboard.FocusedElement as ListBoxItem;
+      TreeNodeEx node = item != null ? item.DataContext as TreeNodeEx : (TreeNodeEx) null;
       if (e.Key == Key.Right)
       {
         if (node != null && node.HasChildren && !node.IsExpanded)
@@ -248,18 +248,18 @@ namespace DRAVEVIO.Robotics.RobotStudio.UI
     {
       if (this._treeModel == null)
         return;
-      FrameworkElement FrameworkElement = e.OriginalSource as FrameworkElement;
-      if (FrameworkElement == null)
+      FrameworkElement element = e.OriginalSource as FrameworkElement;
+      if (element == null)
         return;
-      TreeNodeEx TreeNodeEx = FrameworkElement.DataContext as TreeNodeEx;
-      if (TreeNodeEx == null)
+      TreeNodeEx node = element.DataContext as TreeNodeEx;
+      if (node == null)
         return;
       this._potentialTextEdit = false;
       // Double-click toggles expansion only when ActivateObject declines and the node is not
       // ForceExpand. _potentialTextEdit is cleared first so that the second click does not start a
       // rename.
-      if (!this._treeModel.ActivateObject(TreeNodeEx.Object) && !TreeNodeEx.ForceExpand && (TreeNodeEx.IsExpanded || TreeNodeEx.HasChildren))
-        TreeNodeEx.IsExpanded = !TreeNodeEx.IsExpanded;
+      if (!this._treeModel.ActivateObject(node.Object) && !node.ForceExpand && (node.IsExpanded || node.HasChildren))
+        node.IsExpanded = !node.IsExpanded;
       e.Handled = true;
     }
     private void _treeView_MouseDown(object sender, MouseButtonEventArgs e)
@@ -268,15 +268,15 @@ namespace DRAVEVIO.Robotics.RobotStudio.UI
       {
         if (this._treeModel.EditingNode != null)
         {
-          DependencyObject dependencyObject = this._treeView.ItemContainerGenerator.ContainerFromItem((object) this._treeModel.EditingNode);
-          if (dependencyObject != null)
+          DependencyObject container = this._treeView.ItemContainerGenerator.ContainerFromItem((object) this._treeModel.EditingNode);
+          if (container != null)
           {
             // Commits any in-progress rename before the click clears the editing node. The binding
             // is Explicit, so removing the TextBox first would lose the typed text.
-            TextBox visualChild = WpfUtils.FindVisualChild<TextBox>(dependencyObject);
-            if (visualChild != null)
+            TextBox textBox = WpfUtils.FindVisualChild<TextBox>(container);
+            if (textBox != null)
             {
-              BindingExpression bindingExpression = visualChild.GetBindingExpression(TextBox.TextProperty);
+              BindingExpression bindingExpression = textBox.GetBindingExpression(TextBox.TextProperty);
               if (bindingExpression != null)
                 bindingExpression.UpdateSource();
             }
@@ -308,11 +308,11 @@ namespace DRAVEVIO.Robotics.RobotStudio.UI
       if (!this.DelaySelection)
         return;
       this.DelaySelection = false;
-      foreach (TreeNodeEx TreeNodeEx in this._pendingAdds)
-        TreeNodeEx.IsSelected = true;
+      foreach (TreeNodeEx node in this._pendingAdds)
+        node.IsSelected = true;
       this._pendingAdds.Clear();
-      foreach (TreeNodeEx TreeNodeEx in this._pendingRemoves)
-        TreeNodeEx.IsSelected = false;
+      foreach (TreeNodeEx node in this._pendingRemoves)
+        node.IsSelected = false;
       this._pendingRemoves.Clear();
       this.DelaySelection = true;
     }
@@ -324,14 +324,14 @@ namespace DRAVEVIO.Robotics.RobotStudio.UI
     {
       try
       {
-        TreeNodeEx TreeNodeExFocusNodeReset = (TreeNodeEx) null;
+        TreeNodeEx nodeToFocus = (TreeNodeEx) null;
         if (e.Key == Key.Return)
         {
           ((TextBox) sender).GetBindingExpression(TextBox.TextProperty).UpdateSource();
           // Enter commits the text before editing ends. UpdateSourceTrigger is Explicit on the
           // TextBox, so without this call the typed text would be discarded.
           this._focusNode = this._treeModel.EditingNode;
-          TreeNodeExFocusNodeReset = this._treeModel.EditingNode;
+          nodeToFocus = this._treeModel.EditingNode;
           this._treeModel.EditingNode = (TreeNodeEx) null;
           e.Handled = true;
         }
@@ -340,20 +340,20 @@ namespace DRAVEVIO.Robotics.RobotStudio.UI
           // Escape ends editing without UpdateSource, so the typed text is discarded, but focus is
           // still returned to the node.
           this._focusNode = this._treeModel.EditingNode;
-          TreeNodeExFocusNodeReset = this._treeModel.EditingNode;
+          nodeToFocus = this._treeModel.EditingNode;
           this._treeModel.EditingNode = (TreeNodeEx) null;
         }
-        if (TreeNodeExFocusNodeReset != null)
+        if (nodeToFocus != null)
         {
           // The short delay lets the editing template be torn down and the node containers be
           // regenerated before focus is restored. The node is then looked up again from its
           // object, because the old node instance may have been replaced meanwhile.
           await Task.Delay(80);
-          TreeNodeExFocusNodeReset = Enumerable.FirstOrDefault<TreeNodeEx>(this._treeModel.NodesFromObject(TreeNodeExFocusNodeReset.Object));
-          if (TreeNodeExFocusNodeReset != null)
+          nodeToFocus = Enumerable.FirstOrDefault<TreeNodeEx>(this._treeModel.NodesFromObject(nodeToFocus.Object));
+          if (nodeToFocus != null)
           {
             this._treeView.Focus();
-            FrameworkElement container = this._treeView.ItemContainerGenerator.ContainerFromItem((object) TreeNodeExFocusNodeReset) as FrameworkElement;
+            FrameworkElement container = this._treeView.ItemContainerGenerator.ContainerFromItem((object) nodeToFocus) as FrameworkElement;
             if (container != null)
               container.Focus();
           }
@@ -378,10 +378,10 @@ namespace DRAVEVIO.Robotics.RobotStudio.UI
       this._potentialTextEdit = false;
       if (this.IsShiftPressed || this.IsCtrlPressed)
         return;
-      TreeNodeEx TreeNodeEx = ((TextBlock) sender).DataContext as TreeNodeEx;
-      if (TreeNodeEx == null || !TreeNodeEx.IsSelected || !this._treeModel.CanEditNodeText(TreeNodeEx.Object))
+      TreeNodeEx node = ((TextBlock) sender).DataContext as TreeNodeEx;
+      if (node == null || !node.IsSelected || !this._treeModel.CanEditNodeText(node.Object))
         return;
-      TreeNodeEx.IsEditing = true;
+      node.IsEditing = true;
     }
     private void TextBlock_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
     {
@@ -389,8 +389,8 @@ namespace DRAVEVIO.Robotics.RobotStudio.UI
       this._potentialTextEdit = false;
       if (this.IsShiftPressed || this.IsCtrlPressed)
         return;
-      TreeNodeEx TreeNodeEx = ((TextBlock) sender).DataContext as TreeNodeEx;
-      if (TreeNodeEx == null || !TreeNodeEx.IsSelected)
+      TreeNodeEx node = ((TextBlock) sender).DataContext as TreeNodeEx;
+      if (node == null || !node.IsSelected)
         return;
       // A rename arms only when the press lands on text of an already selected node without
       // modifiers. It fires on release in TextBlock_MouseLeftButtonUp, unless a double-click
@@ -399,19 +399,19 @@ namespace DRAVEVIO.Robotics.RobotStudio.UI
     }
     private void TextBox_Initialized(object sender, EventArgs e)
     {
-      TextBox TextBox = (TextBox) sender;
-      TextBox.SelectAll();
-      TextBox.Focus();
+      TextBox textBox = (TextBox) sender;
+      textBox.SelectAll();
+      textBox.Focus();
     }
     private void ContentPresenter_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
     {
-      TreeNodeEx TreeNodeEx = ((FrameworkElement) sender).DataContext as TreeNodeEx;
-      if (TreeNodeEx == null)
+      TreeNodeEx node = ((FrameworkElement) sender).DataContext as TreeNodeEx;
+      if (node == null)
         return;
       // Marking the press handled on an already selected node stops the list from reducing the
       // selection to this one item, so a multi-selection can be dragged. The drag start point is
       // recorded in every case.
-      if (TreeNodeEx.IsSelected && !this.IsShiftPressed && !this.IsCtrlPressed)
+      if (node.IsSelected && !this.IsShiftPressed && !this.IsCtrlPressed)
         e.Handled = true;
       this._dragStartXY = new Point?(e.GetPosition((IInputElement) this));
     }
@@ -426,45 +426,45 @@ namespace DRAVEVIO.Robotics.RobotStudio.UI
       if (Math.Abs(vector.X) <= SystemParameters.MinimumHorizontalDragDistance && Math.Abs(vector.Y) <= SystemParameters.MinimumVerticalDragDistance)
         return;
       this.ExecutePendingSelection();
-      object[] objArray = Enumerable.ToArray<object>(this._treeModel.GetSelectedObjects());
-      DragDrop.AddPreviewGiveFeedbackHandler((DependencyObject) this, new GiveFeedbackEventHandler(this.OnDragDropPreviewGiveFeed));
+      object[] draggedObjects = Enumerable.ToArray<object>(this._treeModel.GetSelectedObjects());
+      DragDrop.AddPreviewGiveFeedbackHandler((DependencyObject) this, new GiveFeedbackEventHandler(this.OnDragDropPreviewGiveFeedback));
       try
       {
-        DragDrop.DoDragDrop((DependencyObject) this, (object) objArray, DragDropEffects.Move | DragDropEffects.Copy);
+        DragDrop.DoDragDrop((DependencyObject) this, (object) draggedObjects, DragDropEffects.Move | DragDropEffects.Copy);
       }
       finally
       {
         // The feedback handler is attached only for the duration of the DoDragDrop call. Removing
         // it in finally keeps it from accumulating across drags, even if the drop throws.
-        DragDrop.RemovePreviewGiveFeedbackHandler((DependencyObject) this, new GiveFeedbackEventHandler(this.OnDragDropPreviewGiveFeed));
+        DragDrop.RemovePreviewGiveFeedbackHandler((DependencyObject) this, new GiveFeedbackEventHandler(this.OnDragDropPreviewGiveFeedback));
       }
     }
-    private void OnDragDropPreviewGiveFeed(object sender, GiveFeedbackEventArgs e)
+    private void OnDragDropPreviewGiveFeedback(object sender, GiveFeedbackEventArgs e)
     {
-      ScrollViewer visualChild = WpfUtils.FindVisualChild<ScrollViewer>((DependencyObject) this._treeView);
-      if (visualChild == null)
+      ScrollViewer scrollViewer = WpfUtils.FindVisualChild<ScrollViewer>((DependencyObject) this._treeView);
+      if (scrollViewer == null)
         return;
       WpfTreeView.Win32.POINT lpPoint;
       WpfTreeView.Win32.GetCursorPos(out lpPoint);
       // The cursor is read through Win32 because mouse positions are not updated by WPF during a
       // drag. Inside the top or bottom 32 px band, each feedback event scrolls the list by 2
       // units. For example, with a height of 400, any Y above 368 scrolls down.
-      double num = this._treeView.PointFromScreen(new Point((double) lpPoint.X, (double) lpPoint.Y)).Y;
-      if (num < _dragScrollTolerance)
-        visualChild.ScrollToVerticalOffset(visualChild.VerticalOffset - _dragScrollOffset);
-      else if (num > this._treeView.ActualHeight - _dragScrollTolerance)
-        visualChild.ScrollToVerticalOffset(visualChild.VerticalOffset + _dragScrollOffset);
+      double cursorY = this._treeView.PointFromScreen(new Point((double) lpPoint.X, (double) lpPoint.Y)).Y;
+      if (cursorY < _dragScrollTolerance)
+        scrollViewer.ScrollToVerticalOffset(scrollViewer.VerticalOffset - _dragScrollOffset);
+      else if (cursorY > this._treeView.ActualHeight - _dragScrollTolerance)
+        scrollViewer.ScrollToVerticalOffset(scrollViewer.VerticalOffset + _dragScrollOffset);
     }
     private void ContentPresenter_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
     {
-      TreeNodeEx TreeNodeEx = ((FrameworkElement) sender).DataContext as TreeNodeEx;
-      if (TreeNodeEx == null)
+      TreeNodeEx node = ((FrameworkElement) sender).DataContext as TreeNodeEx;
+      if (node == null)
         return;
       if (!this.IsShiftPressed && !this.IsCtrlPressed)
       {
         // A plain release reduces the selection to the clicked node. This finishes the click whose
         // deselection was held back on press so that a drag could start.
-        foreach (object o in Enumerable.ToArray<object>(Enumerable.Except<object>(this._treeModel.GetSelectedObjects(), Enumerable.Repeat<object>(TreeNodeEx.Object, 1))))
+        foreach (object o in Enumerable.ToArray<object>(Enumerable.Except<object>(this._treeModel.GetSelectedObjects(), Enumerable.Repeat<object>(node.Object, 1))))
           this._treeModel.SetNodeSelected(o, false);
       }
       this._dragStartXY = new Point?();
@@ -514,8 +514,8 @@ namespace DRAVEVIO.Robotics.RobotStudio.UI
     }
     private void ContentPresenter_MouseRightButtonUp(object sender, MouseButtonEventArgs e)
     {
-      TreeNodeEx TreeNodeEx = ((FrameworkElement) sender).DataContext as TreeNodeEx;
-      if (TreeNodeEx == null || !TreeNodeEx.IsSelected || Keyboard.FocusedElement is TextBox)
+      TreeNodeEx node = ((FrameworkElement) sender).DataContext as TreeNodeEx;
+      if (node == null || !node.IsSelected || Keyboard.FocusedElement is TextBox)
         return;
       Point point = this.PointToScreen(e.GetPosition((IInputElement) this));
       try
@@ -532,10 +532,10 @@ namespace DRAVEVIO.Robotics.RobotStudio.UI
       Grid grid = sender as Grid;
       if (grid == null)
         return;
-      TreeNodeEx TreeNodeEx = grid.DataContext as TreeNodeEx;
-      if (TreeNodeEx == null)
+      TreeNodeEx node = grid.DataContext as TreeNodeEx;
+      if (node == null)
         return;
-      string nodeToolTip = this._treeModel.GetNodeToolTip(TreeNodeEx.Object);
+      string nodeToolTip = this._treeModel.GetNodeToolTip(node.Object);
       if (!string.IsNullOrEmpty(nodeToolTip))
         grid.ToolTip = (object) nodeToolTip;
       else
@@ -560,30 +560,30 @@ namespace DRAVEVIO.Robotics.RobotStudio.UI
           this._treeModel.SetNodeSelected(o, false);
         this._treeModel.InternalSelectionUpdatesEnabled = true;
       }
-      foreach (TreeNodeEx TreeNodeEx in Enumerable.OfType<TreeNodeEx>((IEnumerable) e.RemovedItems))
+      foreach (TreeNodeEx node in Enumerable.OfType<TreeNodeEx>((IEnumerable) e.RemovedItems))
       {
         // While a press is in progress with DelaySelection on, removals are queued. Pressing on an
         // item that is already selected therefore does not collapse a multi-selection before a
         // drag can start. The queue is replayed on mouse up or when a drag begins.
         if (this.DelaySelection && this._mouseDown)
-          this._pendingRemoves.Add(TreeNodeEx);
+          this._pendingRemoves.Add(node);
         else
-          TreeNodeEx.IsSelected = false;
+          node.IsSelected = false;
       }
-      foreach (TreeNodeEx TreeNodeEx in Enumerable.OfType<TreeNodeEx>((IEnumerable) e.AddedItems))
+      foreach (TreeNodeEx node in Enumerable.OfType<TreeNodeEx>((IEnumerable) e.AddedItems))
       {
         if (this.DelaySelection && this._mouseDown)
-          this._pendingAdds.Add(TreeNodeEx);
+          this._pendingAdds.Add(node);
         else
-          TreeNodeEx.IsSelected = true;
+          node.IsSelected = true;
       }
     }
     private void Header_Click(object sender, RoutedEventArgs e)
     {
-      GridViewColumnHeader GridViewColumnHeader = e.OriginalSource as GridViewColumnHeader;
-      if (GridViewColumnHeader == null || this._treeModel == null)
+      GridViewColumnHeader header = e.OriginalSource as GridViewColumnHeader;
+      if (header == null || this._treeModel == null)
         return;
-      this._treeModel.OnHeaderClicked(GridViewColumnHeader.Column, this._gridColumns.IndexOf(GridViewColumnHeader.Column));
+      this._treeModel.OnHeaderClicked(header.Column, this._gridColumns.IndexOf(header.Column));
     }
     private void _treeView_ScrollChanged(object sender, RoutedEventArgs e)
     {
