@@ -1,7 +1,6 @@
 using DRAVEVIO.Robotics.RobotStudio.Diagnostics;
 using RobotStudio.API.Internal;
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -46,9 +45,9 @@ namespace DRAVEVIO.Robotics.RobotStudio.UI
       this.Unloaded += new RoutedEventHandler(this.WpfTreeView_Unloaded);
       this.Loaded += new RoutedEventHandler(this.WpfTreeView_Loaded);
       GridViewColumn treeColumn = new GridViewColumn();
-      treeColumn.CellTemplate = (DataTemplate) this.FindResource((object) "GridModeTreeNodeTemplate");
+      treeColumn.CellTemplate = (DataTemplate) this.FindResource("GridModeTreeNodeTemplate");
       this._gridColumns.Add(treeColumn);
-      this._treeView.AddHandler(ScrollViewer.ScrollChangedEvent, (Delegate) new RoutedEventHandler(this._treeView_ScrollChanged));
+      this._treeView.AddHandler(ScrollViewer.ScrollChangedEvent, new RoutedEventHandler(this._treeView_ScrollChanged));
       this.TrackSelection = true;
     }
     /// <summary>
@@ -83,7 +82,7 @@ namespace DRAVEVIO.Robotics.RobotStudio.UI
         this._treeModel = value;
         if (this._treeModel != null)
           this._treeModel.Refresh(false);
-        this.DataContext = (object) this._treeModel;
+        this.DataContext = this._treeModel;
       }
     }
     public bool GridMode
@@ -100,12 +99,12 @@ namespace DRAVEVIO.Robotics.RobotStudio.UI
         if (this._gridMode)
         {
           this._headerRow.Visibility = Visibility.Visible;
-          this._treeView.ItemContainerStyle = (Style) this.FindResource((object) "GridModeContainerStyle");
+          this._treeView.ItemContainerStyle = (Style) this.FindResource("GridModeContainerStyle");
         }
         else
         {
           this._headerRow.Visibility = Visibility.Collapsed;
-          this._treeView.ItemContainerStyle = (Style) this.FindResource((object) "ContainerStyle");
+          this._treeView.ItemContainerStyle = (Style) this.FindResource("ContainerStyle");
         }
       }
     }
@@ -120,7 +119,7 @@ namespace DRAVEVIO.Robotics.RobotStudio.UI
     {
       // Skips the first column unless includeFirstColumn is set, so the tree column keeps its
       // width while the data columns are refitted.
-      foreach (GridViewColumn gridViewColumn in Enumerable.Skip<GridViewColumn>((IEnumerable<GridViewColumn>) this._gridColumns, includeFirstColumn ? 0 : 1))
+      foreach (GridViewColumn gridViewColumn in Enumerable.Skip<GridViewColumn>(this._gridColumns, includeFirstColumn ? 0 : 1))
       {
         // Setting a fixed width and then NaN forces WPF to re-measure an auto-sized column;
         // assigning NaN when the width is already NaN is not a change, so the column would keep
@@ -156,10 +155,10 @@ namespace DRAVEVIO.Robotics.RobotStudio.UI
     {
       FrameworkElement element = elem as FrameworkElement;
       if (element == null)
-        return (object) null;
+        return null;
       TreeNodeEx node = element.DataContext as TreeNodeEx;
       if (node == null)
-        return (object) null;
+        return null;
       return node.Object;
     }
     public bool DelaySelection { get; set; }
@@ -186,11 +185,11 @@ namespace DRAVEVIO.Robotics.RobotStudio.UI
       {
         TreeNodeEx node = Enumerable.FirstOrDefault<TreeNodeEx>(this._treeModel.NodesFromObject(this._treeModel.ScrollIntoView));
         if (node != null)
-          this._treeView.ScrollIntoView((object) node);
+          this._treeView.ScrollIntoView(node);
       }
       if (this._treeModel == null)
         return;
-      this._treeModel.ScrollIntoView = (object) null;
+      this._treeModel.ScrollIntoView = null;
     }
     private void _treeView_PreviewKeyDown(object sender, KeyEventArgs e)
     {
@@ -198,7 +197,7 @@ namespace DRAVEVIO.Robotics.RobotStudio.UI
       if (Keyboard.FocusedElement is TextBox)
         return;
       ListBoxItem item = Keyboard.FocusedElement as ListBoxItem;
-      TreeNodeEx node = item != null ? item.DataContext as TreeNodeEx : (TreeNodeEx) null;
+      TreeNodeEx node = item != null ? item.DataContext as TreeNodeEx : null;
       if (e.Key == Key.Right)
       {
         if (node != null && node.HasChildren && !node.IsExpanded)
@@ -235,10 +234,10 @@ namespace DRAVEVIO.Robotics.RobotStudio.UI
       // The Apps (menu) key opens the context menu at the centre of the first selected node that
       // has a realized container. If that node is being renamed, or has no container, nothing
       // opens.
-      TreeNodeEx nodeEx = Enumerable.FirstOrDefault<TreeNodeEx>((IEnumerable<TreeNodeEx>) Enumerable.Where<TreeNodeEx>(Enumerable.SelectMany<object, TreeNodeEx>(this._treeModel.GetSelectedObjects(), (Func<object, IEnumerable<TreeNodeEx>>) (o => this._treeModel.NodesFromObject(o))), (Func<TreeNodeEx, bool>) (n => n != null)));
+      TreeNodeEx nodeEx = Enumerable.FirstOrDefault<TreeNodeEx>(Enumerable.Where<TreeNodeEx>(Enumerable.SelectMany<object, TreeNodeEx>(this._treeModel.GetSelectedObjects(), o => this._treeModel.NodesFromObject(o)), n => n != null));
       if (nodeEx == null || nodeEx.IsEditing)
         return;
-      FrameworkElement container = this._treeView.ItemContainerGenerator.ContainerFromItem((object) nodeEx) as FrameworkElement;
+      FrameworkElement container = this._treeView.ItemContainerGenerator.ContainerFromItem(nodeEx) as FrameworkElement;
       if (container == null)
         return;
       Point point = container.PointToScreen(new Point(container.DesiredSize.Width / 2.0, container.DesiredSize.Height / 2.0));
@@ -268,7 +267,7 @@ namespace DRAVEVIO.Robotics.RobotStudio.UI
       {
         if (this._treeModel.EditingNode != null)
         {
-          DependencyObject container = this._treeView.ItemContainerGenerator.ContainerFromItem((object) this._treeModel.EditingNode);
+          DependencyObject container = this._treeView.ItemContainerGenerator.ContainerFromItem(this._treeModel.EditingNode);
           if (container != null)
           {
             // Commits any in-progress rename before the click clears the editing node. The binding
@@ -287,10 +286,10 @@ namespace DRAVEVIO.Robotics.RobotStudio.UI
         if (!this.IsCtrlPressed && !this.IsShiftPressed)
         {
           this._treeModel.ClearSelection();
-          this._treeModel.EditingNode = (TreeNodeEx) null;
+          this._treeModel.EditingNode = null;
         }
       }
-      Keyboard.Focus((IInputElement) this._treeView);
+      Keyboard.Focus(this._treeView);
     }
     private void _treeView_PreviewMouseUp(object sender, MouseButtonEventArgs e)
     {
@@ -324,7 +323,7 @@ namespace DRAVEVIO.Robotics.RobotStudio.UI
     {
       try
       {
-        TreeNodeEx nodeToFocus = (TreeNodeEx) null;
+        TreeNodeEx nodeToFocus = null;
         if (e.Key == Key.Return)
         {
           ((TextBox) sender).GetBindingExpression(TextBox.TextProperty).UpdateSource();
@@ -332,7 +331,7 @@ namespace DRAVEVIO.Robotics.RobotStudio.UI
           // TextBox, so without this call the typed text would be discarded.
           this._focusNode = this._treeModel.EditingNode;
           nodeToFocus = this._treeModel.EditingNode;
-          this._treeModel.EditingNode = (TreeNodeEx) null;
+          this._treeModel.EditingNode = null;
           e.Handled = true;
         }
         else if (e.Key == Key.Escape)
@@ -341,7 +340,7 @@ namespace DRAVEVIO.Robotics.RobotStudio.UI
           // still returned to the node.
           this._focusNode = this._treeModel.EditingNode;
           nodeToFocus = this._treeModel.EditingNode;
-          this._treeModel.EditingNode = (TreeNodeEx) null;
+          this._treeModel.EditingNode = null;
         }
         if (nodeToFocus != null)
         {
@@ -353,7 +352,7 @@ namespace DRAVEVIO.Robotics.RobotStudio.UI
           if (nodeToFocus != null)
           {
             this._treeView.Focus();
-            FrameworkElement container = this._treeView.ItemContainerGenerator.ContainerFromItem((object) nodeToFocus) as FrameworkElement;
+            FrameworkElement container = this._treeView.ItemContainerGenerator.ContainerFromItem(nodeToFocus) as FrameworkElement;
             if (container != null)
               container.Focus();
           }
@@ -413,13 +412,13 @@ namespace DRAVEVIO.Robotics.RobotStudio.UI
       // recorded in every case.
       if (node.IsSelected && !this.IsShiftPressed && !this.IsCtrlPressed)
         e.Handled = true;
-      this._dragStartXY = new Point?(e.GetPosition((IInputElement) this));
+      this._dragStartXY = new Point?(e.GetPosition(this));
     }
     private void ContentPresenter_MouseMove(object sender, MouseEventArgs e)
     {
       if (Mouse.LeftButton != MouseButtonState.Pressed || !this._dragStartXY.HasValue)
         return;
-      Vector vector = e.GetPosition((IInputElement) this) - this._dragStartXY.Value;
+      Vector vector = e.GetPosition(this) - this._dragStartXY.Value;
       // A drag starts only after the pointer passes the system drag threshold on either axis.
       // Pending selection changes are applied first, so the dragged objects match the selection
       // that is shown.
@@ -427,21 +426,21 @@ namespace DRAVEVIO.Robotics.RobotStudio.UI
         return;
       this.ExecutePendingSelection();
       object[] draggedObjects = Enumerable.ToArray<object>(this._treeModel.GetSelectedObjects());
-      DragDrop.AddPreviewGiveFeedbackHandler((DependencyObject) this, new GiveFeedbackEventHandler(this.OnDragDropPreviewGiveFeedback));
+      DragDrop.AddPreviewGiveFeedbackHandler(this, new GiveFeedbackEventHandler(this.OnDragDropPreviewGiveFeedback));
       try
       {
-        DragDrop.DoDragDrop((DependencyObject) this, (object) draggedObjects, DragDropEffects.Move | DragDropEffects.Copy);
+        DragDrop.DoDragDrop(this, draggedObjects, DragDropEffects.Move | DragDropEffects.Copy);
       }
       finally
       {
         // The feedback handler is attached only for the duration of the DoDragDrop call. Removing
         // it in finally keeps it from accumulating across drags, even if the drop throws.
-        DragDrop.RemovePreviewGiveFeedbackHandler((DependencyObject) this, new GiveFeedbackEventHandler(this.OnDragDropPreviewGiveFeedback));
+        DragDrop.RemovePreviewGiveFeedbackHandler(this, new GiveFeedbackEventHandler(this.OnDragDropPreviewGiveFeedback));
       }
     }
     private void OnDragDropPreviewGiveFeedback(object sender, GiveFeedbackEventArgs e)
     {
-      ScrollViewer scrollViewer = WpfUtils.FindVisualChild<ScrollViewer>((DependencyObject) this._treeView);
+      ScrollViewer scrollViewer = WpfUtils.FindVisualChild<ScrollViewer>(this._treeView);
       if (scrollViewer == null)
         return;
       WpfTreeView.Win32.POINT lpPoint;
@@ -449,7 +448,7 @@ namespace DRAVEVIO.Robotics.RobotStudio.UI
       // The cursor is read through Win32 because mouse positions are not updated by WPF during a
       // drag. Inside the top or bottom 32 px band, each feedback event scrolls the list by 2
       // units. For example, with a height of 400, any Y above 368 scrolls down.
-      double cursorY = this._treeView.PointFromScreen(new Point((double) lpPoint.X, (double) lpPoint.Y)).Y;
+      double cursorY = this._treeView.PointFromScreen(new Point(lpPoint.X, lpPoint.Y)).Y;
       if (cursorY < _dragScrollTolerance)
         scrollViewer.ScrollToVerticalOffset(scrollViewer.VerticalOffset - _dragScrollOffset);
       else if (cursorY > this._treeView.ActualHeight - _dragScrollTolerance)
@@ -479,12 +478,12 @@ namespace DRAVEVIO.Robotics.RobotStudio.UI
         return;
       FrameworkElement owner = (FrameworkElement) sender;
       if (dropTargetFeedback == DropTargetFeedback.CanDrop)
-        this._dropTargetAdorner = (Adorner) new DropTargetRectAdorner(owner);
+        this._dropTargetAdorner = new DropTargetRectAdorner(owner);
       else if (dropTargetFeedback == DropTargetFeedback.InsertAfter)
-        this._dropTargetAdorner = (Adorner) new DropTargetInsertAdorner(owner);
+        this._dropTargetAdorner = new DropTargetInsertAdorner(owner);
       else
         throw new Exception();
-      AdornerLayer.GetAdornerLayer((Visual) owner).Add(this._dropTargetAdorner);
+      AdornerLayer.GetAdornerLayer(owner).Add(this._dropTargetAdorner);
     }
     private void Container_DragOver(object sender, DragEventArgs e)
     {
@@ -517,7 +516,7 @@ namespace DRAVEVIO.Robotics.RobotStudio.UI
       TreeNodeEx node = ((FrameworkElement) sender).DataContext as TreeNodeEx;
       if (node == null || !node.IsSelected || Keyboard.FocusedElement is TextBox)
         return;
-      Point point = this.PointToScreen(e.GetPosition((IInputElement) this));
+      Point point = this.PointToScreen(e.GetPosition(this));
       try
       {
         this._treeModel.ContextMenu((int) point.X, (int) point.Y);
@@ -537,9 +536,9 @@ namespace DRAVEVIO.Robotics.RobotStudio.UI
         return;
       string nodeToolTip = this._treeModel.GetNodeToolTip(node.Object);
       if (!string.IsNullOrEmpty(nodeToolTip))
-        grid.ToolTip = (object) nodeToolTip;
+        grid.ToolTip = nodeToolTip;
       else
-        grid.ToolTip = (object) new ToolTip()
+        grid.ToolTip = new ToolTip()
         {
           Visibility = Visibility.Hidden
         };
@@ -556,11 +555,11 @@ namespace DRAVEVIO.Robotics.RobotStudio.UI
         // Only runs when something was added. Model objects whose nodes are not selected in the
         // list are dropped from the model selection, so the model matches the list after a plain
         // click.
-        foreach (object o in Enumerable.ToArray<object>(Enumerable.Except<object>(this._treeModel.GetSelectedObjects(), Enumerable.Select<TreeNodeEx, object>(Enumerable.Where<TreeNodeEx>(Enumerable.OfType<TreeNodeEx>((IEnumerable) this._treeView.Items), (Func<TreeNodeEx, bool>) (n => n.IsSelected)), (Func<TreeNodeEx, object>) (n => n.Object)))))
+        foreach (object o in Enumerable.ToArray<object>(Enumerable.Except<object>(this._treeModel.GetSelectedObjects(), Enumerable.Select<TreeNodeEx, object>(Enumerable.Where<TreeNodeEx>(Enumerable.OfType<TreeNodeEx>(this._treeView.Items), n => n.IsSelected), n => n.Object))))
           this._treeModel.SetNodeSelected(o, false);
         this._treeModel.InternalSelectionUpdatesEnabled = true;
       }
-      foreach (TreeNodeEx node in Enumerable.OfType<TreeNodeEx>((IEnumerable) e.RemovedItems))
+      foreach (TreeNodeEx node in Enumerable.OfType<TreeNodeEx>(e.RemovedItems))
       {
         // While a press is in progress with DelaySelection on, removals are queued. Pressing on an
         // item that is already selected therefore does not collapse a multi-selection before a
@@ -570,7 +569,7 @@ namespace DRAVEVIO.Robotics.RobotStudio.UI
         else
           node.IsSelected = false;
       }
-      foreach (TreeNodeEx node in Enumerable.OfType<TreeNodeEx>((IEnumerable) e.AddedItems))
+      foreach (TreeNodeEx node in Enumerable.OfType<TreeNodeEx>(e.AddedItems))
       {
         if (this.DelaySelection && this._mouseDown)
           this._pendingAdds.Add(node);
@@ -617,7 +616,7 @@ namespace DRAVEVIO.Robotics.RobotStudio.UI
       if (this._dropTargetAdorner == null)
         return;
       AdornerLayer.GetAdornerLayer(owner).Remove(this._dropTargetAdorner);
-      this._dropTargetAdorner = (Adorner) null;
+      this._dropTargetAdorner = null;
     }
     internal WpfTreeListBox ListBox
     {
@@ -637,7 +636,7 @@ namespace DRAVEVIO.Robotics.RobotStudio.UI
         public int Y;
         public static implicit operator Point(WpfTreeView.Win32.POINT point)
         {
-          return new Point((double) point.X, (double) point.Y);
+          return new Point(point.X, point.Y);
         }
       }
     }
