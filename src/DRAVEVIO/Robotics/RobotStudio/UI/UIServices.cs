@@ -59,8 +59,8 @@ namespace DRAVEVIO.Robotics.RobotStudio.UI
             int i = 0, j = 0;
             while (i < lhs.Length && j < rhs.Length)
             {
-                bool id1 = char.IsDigit(lhs[i]), id2 = char.IsDigit(rhs[j]);
-                if (id1 && id2)
+                bool lhsIsDigit = char.IsDigit(lhs[i]), rhsIsDigit = char.IsDigit(rhs[j]);
+                if (lhsIsDigit && rhsIsDigit)
                 {
                     string lhsDigits = "", rhsDigits = "";
                     while (i < lhs.Length && char.IsDigit(lhs[i]))

@@ -128,10 +128,10 @@ namespace DRAVEVIO.Robotics.RobotStudio.UI
                 .Where(c => c.NotifyParent)
                 .Select(c => c.IsChecked)
                 .Distinct();
-            System.Nullable<bool> epected = items.Count() != 1 ? null : items.Single();
+            System.Nullable<bool> expected = items.Count() != 1 ? null : items.Single();
             // Passing false for children keeps the derived value from overwriting the children it
             // came from.
-            SetCheckState(epected, _notifyParent, false);
+            SetCheckState(expected, _notifyParent, false);
         }
 
         protected internal virtual void ParentChecked(bool check)

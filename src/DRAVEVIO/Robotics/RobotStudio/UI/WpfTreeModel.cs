@@ -35,7 +35,7 @@ namespace DRAVEVIO.Robotics.RobotStudio.UI
         }
 
         // properties
-        public WpfTreeRoot Root
+        public new WpfTreeRoot Root
         {
             get { return _root; }
         }
@@ -157,21 +157,21 @@ namespace DRAVEVIO.Robotics.RobotStudio.UI
             var list = new List<object>();
             // Nodes group by Header, and the default comparer puts the null-header group first,
             // without a header row.
-            foreach (var node in parentNode.Children.Where(n => IsVisible(n)).GroupBy(n => n.Header).OrderBy(g => g.Key))
+            foreach (var headerGroup in parentNode.Children.Where(n => IsVisible(n)).GroupBy(n => n.Header).OrderBy(g => g.Key))
             {
-                if (node.Key != null)
-                    list.Add(new TreeHeader(node.Key.Text, node.Key.Brush));
+                if (headerGroup.Key != null)
+                    list.Add(new TreeHeader(headerGroup.Key.Text, headerGroup.Key.Brush));
                 if (parentNode.Children.DisplayOrder == DisplayOrder.AsIs)
                 {
-                    list.AddRange(node);
+                    list.AddRange(headerGroup);
                     continue;
                 }
                 List<IEnumerable<WpfTreeNode>> groups = new List<IEnumerable<WpfTreeNode>>();
                 // Ordered false before true, so nodes with children come before the leaves.
                 if (parentNode.Children.DisplayLeafsLast)
-                    groups.AddRange(node.GroupBy(n => n.Children.Count == 0).OrderBy(g => g.Key));
+                    groups.AddRange(headerGroup.GroupBy(n => n.Children.Count == 0).OrderBy(g => g.Key));
                 else
-                    groups.Add(node);
+                    groups.Add(headerGroup);
                 foreach (var group in groups)
                 {
                     if (parentNode.Children.DisplayOrder == DisplayOrder.Default)
@@ -429,10 +429,9 @@ namespace DRAVEVIO.Robotics.RobotStudio.UI
         {
             if (HandleSelection)
             {
-                var selTreeRoot = this.Root;
                 // Matches are collected now, on the calling thread, and the posted callback only
                 // raises notifications for that snapshot.
-                var selTreeNodes = selTreeRoot.Descendants(n => n.Tag == e.SelectionObject).ToArray();
+                var selTreeNodes = this.Root.Descendants(n => n.Tag == e.SelectionObject).ToArray();
                 this.SyncContext.Post(state =>
                 {
                     foreach (WpfTreeNode node in selTreeNodes)

@@ -40,11 +40,11 @@ namespace DRAVEVIO.Robotics.RobotStudio.UI {
         /// </summary>
         public void AddRange(IEnumerable<WpfTreeNode> items) {
             bool notify = false;
-            foreach (WpfTreeNode a in items) {
-                a.Parent = _parent;
-                _list.Add(a);
+            foreach (WpfTreeNode item in items) {
+                item.Parent = _parent;
+                _list.Add(item);
 
-                if (a is WpfCheckedTreeNode && ((WpfCheckedTreeNode)a).NotifyParent)
+                if (item is WpfCheckedTreeNode && ((WpfCheckedTreeNode)item).NotifyParent)
                     notify = true;
             }
             // update parent check state if one or more items is a child node. 
@@ -110,10 +110,10 @@ namespace DRAVEVIO.Robotics.RobotStudio.UI {
             return _list.Contains(item);
         }
         public void CopyTo(WpfTreeNode[] array, int arrayIndex) {
-            _list.ToList().CopyTo(array, arrayIndex);
+            _list.CopyTo(array, arrayIndex);
         }
         public int Count {
-            get { return _list.Count(); }
+            get { return _list.Count; }
         }
         public bool IsReadOnly {
             get { return false; }
